@@ -9,10 +9,10 @@ namespace xDRARIRAWebDaemonLib {
     /// </summary>
     static class Encryption {
         //Key
-        private const string _key = "BASE64_KEY_PLACEHOLDER";
+        private const string _key = "vmT+i6d+5/rzS9i7WG2wD1c22f1AVoWC6mf6j8YSEWs=";
 
         //Initialisation Vector
-        private const string _iv = "BASE64_IV_PLACEHOLDER";
+        private const string _iv = "6478GG2CrkjYa+io8lseOw==";
 
         internal static StreamWriter GetEncryptSreamWriter(Stream stream) {
             RijndaelManaged rm = new RijndaelManaged {

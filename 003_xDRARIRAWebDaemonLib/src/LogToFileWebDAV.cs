@@ -11,11 +11,11 @@ namespace xDRARIRAWebDaemonLib {
 
                     m_oLogFileWebDAV = new LogToFile {
                         MaxSize = 1024 * 1024 * 5,
-                        LogFileName = DRARIRA.CommonFunct.Classes.STRFunctCommonFunct.COMMON_GetApplicationDataPath() + @"\DRARIRA\DRARIRAWebDaemon\Logs\DRARIRAWebDaemon.Log"
+                        LogFileName = STRFunct._COMMON_GetApplicationDataPath() + @"\DRARIRA\DRARIRAWebDaemon\Logs\DRARIRAWebDaemon.Log"
                     };
 
-                    DRARIRA.WebDAV.LogFileDRARIRAWebDAV.LOGFILE.LogFileName = DRARIRA.CommonFunct.Classes.STRFunctCommonFunct.COMMON_GetApplicationDataPath() + @"\DRARIRA\DRARIRAWebDaemon\Logs\DRARIRAWebDaemon_WebDAVError.Log";
-                    DRARIRA.CommonFunct.Modules.LogToFileCommonFunct.LOGFILE.LogFileName = DRARIRA.CommonFunct.Classes.STRFunctCommonFunct.COMMON_GetApplicationDataPath() + @"\DRARIRA\DRARIRAWebDaemon\Logs\DRARIRACommonFunct.Log";
+                    DRARIRA.WebDAV.LogFileDRARIRAWebDAV.LOGFILE.LogFileName = STRFunct._COMMON_GetApplicationDataPath() + @"\DRARIRA\DRARIRAWebDaemon\Logs\DRARIRAWebDaemon_WebDAVError.Log";
+                    DRARIRA.CommonFunct.Modules.LogToFileCommonFunct.LOGFILE.LogFileName = STRFunct._COMMON_GetApplicationDataPath() + @"\DRARIRA\DRARIRAWebDaemon\Logs\DRARIRACommonFunct.Log";
                 }
                 return m_oLogFileWebDAV;
             }

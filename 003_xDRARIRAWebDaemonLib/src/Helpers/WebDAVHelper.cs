@@ -218,9 +218,9 @@ namespace xDRARIRAWebDaemonLib.Helpers
                             ini.Save();
 
                             // After stripping, the downloaded copy is compared by length alone:
-                            // FileSize returns false when both lengths are equal, and then the
-                            // copy below runs.
-                            flag = FileSize(targetFilePath, filePath);
+                            // equal lengths count as the same file, and only a length that
+                            // differs makes the copy below run.
+                            flag = !FileSize(targetFilePath, filePath);
                         }
                         else
                         {
@@ -234,8 +234,8 @@ namespace xDRARIRAWebDaemonLib.Helpers
                         flag = HashCheck(targetFilePath, filePath);
                     }
 
-                    // flag is false when the contents are judged equal, so the overwrite below
-                    // runs in that case. It also runs when either file could not be read.
+                    // flag is false when the contents are judged different, so the overwrite
+                    // below runs in that case. It also runs when either file could not be read.
                     if (!flag)
                     {
                         bool bDateCheckInvalid = false;
