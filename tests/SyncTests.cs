@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using xDRARIRAWebDaemonLib;
 using xDRARIRAWebDaemonLib.Helpers;
 using Xunit;
@@ -45,13 +46,13 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void SenderUpload_SendsXmlConfigAndTxtToScan_AndDeletesThemLocally()
+        public async Task SenderUpload_SendsXmlConfigAndTxtToScan_AndDeletesThemLocally()
         {
             foreach (string strName in new[] { "a.xml", "b.config", "c.TXT", "d.ini" })
             {
                 File.WriteAllText(Local(strName), strName);
             }
-            m_oHelper.UploadEventFilesSender("Scan", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.UploadEventFilesSender("Scan", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
 
             Assert.Equal(new[] { "a.xml", "b.config", "c.TXT" }, Directory.GetFiles(OnServer("Scan")).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("b.config", File.ReadAllText(OnServer("Scan", "b.config")));
@@ -59,7 +60,7 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void SenderDownload_WritesNewFiles_ReplacesChangedOnes_LeavesSameOnes()
+        public async Task SenderDownload_WritesNewFiles_ReplacesChangedOnes_LeavesSameOnes()
         {
             File.WriteAllText(OnServer("Settings", "Settings.xml"), "<neu/>");
             File.WriteAllText(OnServer("Settings", "DRARIRAScanSetting.ini"), "[SETTINGS]\nA=1\n");
@@ -68,18 +69,18 @@ namespace Backend.Tests
             var old = new DateTime(2020, 1, 1);
             File.SetLastWriteTime(Local("DRARIRAScanSetting.ini"), old);
 
-            m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.Equal("<neu/>", File.ReadAllText(Local("Settings.xml")));
             Assert.Equal(old, File.GetLastWriteTime(Local("DRARIRAScanSetting.ini")));
             Assert.False(File.Exists(Local("Unlisted.xml")));
 
             File.WriteAllText(OnServer("Settings", "Settings.xml"), "<anders/>");
-            m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.Equal("<anders/>", File.ReadAllText(Local("Settings.xml")));
         }
 
         [Fact]
-        public void SenderDownload_ScanSettingWithServerKeys_IsComparedStripped()
+        public async Task SenderDownload_ScanSettingWithServerKeys_IsComparedStripped()
         {
             File.WriteAllText(Local("DRARIRAScanSetting.ini"), "[SETTINGS]\nA=1\n");
             var old = new DateTime(2020, 1, 1);
@@ -87,24 +88,24 @@ namespace Backend.Tests
 
             // The same settings once ComServer and UpdPath are stripped: left alone.
             File.WriteAllText(OnServer("Settings", "DRARIRAScanSetting.ini"), "[SETTINGS]\nComServer=srv\nA=1\nUpdPath=p\n");
-            m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.Equal(old, File.GetLastWriteTime(Local("DRARIRAScanSetting.ini")));
 
             // A changed setting of another length arrives, without the server's keys.
             File.WriteAllText(OnServer("Settings", "DRARIRAScanSetting.ini"), "[SETTINGS]\nComServer=srv\nA=22\nUpdUser=x\n");
-            m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.DownloadSettingsFilesSender("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.Equal("[SETTINGS]\nA=22\n", File.ReadAllText(Local("DRARIRAScanSetting.ini")));
         }
 
         [Fact]
-        public void SenderConfig_ComesFromTheRoot_IntoAConfig()
+        public async Task SenderConfig_ComesFromTheRoot_IntoAConfig()
         {
             var sent = m_oServer.Config();
             sent.PushTime = 17;
             sent.ProxyUrl = "proxy.local";
             sent.SaveToINI(OnServer("WebDaemonConfig.ini"));
 
-            string strFile = m_oHelper.DownloadConfigSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Result;
+            string strFile = await m_oHelper.DownloadConfigSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             var cfg = new WebDaemonConfig();
             cfg.LoadFromINI(strFile);
             Assert.Equal(17, cfg.PushTime);
@@ -113,51 +114,51 @@ namespace Backend.Tests
             Assert.Equal(m_oServer.Url, cfg.Url);
 
             File.Delete(OnServer("WebDaemonConfig.ini"));
-            Assert.Null(m_oHelper.DownloadConfigSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Result);
+            Assert.Null(await m_oHelper.DownloadConfigSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk));
         }
 
         [Fact]
-        public void SenderUpdate_FetchesOnlyANewerSetup()
+        public async Task SenderUpdate_FetchesOnlyANewerSetup()
         {
             Version own = typeof(WebDAVHelper).Assembly.GetName().Version;
             File.WriteAllText(OnServer("SetupDRARIRAWebDaemonSenderARM64_" + own + ".exe"), "own");
-            Assert.Null(m_oHelper.DownloadSetupSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Result);
+            Assert.Null(await m_oHelper.DownloadSetupSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk));
 
             string strNewer = "SetupDRARIRAWebDaemonSenderARM64_" + new Version(own.Major + 1, 0, 0, 0) + ".exe";
             File.WriteAllText(OnServer(strNewer), "newer");
-            string strFile = m_oHelper.DownloadSetupSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Result;
+            string strFile = await m_oHelper.DownloadSetupSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.Equal("newer", File.ReadAllText(strFile));
             Assert.Equal(Path.Combine(m_oServer.LocalDir, "webdaemonupdate", strNewer), Path.GetFullPath(strFile));
         }
 
         [Fact]
-        public void LicenceDownload_FetchesTheDatFromSettings()
+        public async Task LicenceDownload_FetchesTheDatFromSettings()
         {
             File.WriteAllText(OnServer("Settings", "DRARIRAWebDaemon.dat"), "Firma;31.12.2099;x;");
-            m_oHelper.DownloadLicenseFile("Settings", m_oServer.LocalDir).Wait();
+            await m_oHelper.DownloadLicenseFile("Settings", m_oServer.LocalDir);
             Assert.Equal("Firma;31.12.2099;x;", File.ReadAllText(Local("DRARIRAWebDaemon.dat")));
         }
 
         [Fact]
-        public void ReceiverUpload_SendsListedFilesAndLicence_StripsServerKeys_OnlyOnce()
+        public async Task ReceiverUpload_SendsListedFilesAndLicence_StripsServerKeys_OnlyOnce()
         {
             File.WriteAllText(Local("DRARIRAScanSetting.ini"), "[SETTINGS]\nComServer=srv\nUpdPath=p\nUpdUser=u\nUpdPwd=x\nA=1\n");
             File.WriteAllText(Local("Settings.xml"), "<s/>");
             File.WriteAllText(Local("DRARIRAWebDaemon.dat"), "dat");
             File.WriteAllText(Local("Other.xml"), "not listed");
 
-            m_oHelper.UploadSettingsFilesReceiver("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.UploadSettingsFilesReceiver("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.Equal(new[] { "DRARIRAScanSetting.ini", "DRARIRAWebDaemon.dat", "Settings.xml" }, Directory.GetFiles(OnServer("Settings")).Select(Path.GetFileName).OrderBy(n => n));
             Assert.Equal("[SETTINGS]\nA=1\n", File.ReadAllText(OnServer("Settings", "DRARIRAScanSetting.ini")));
             Assert.Contains("ComServer", File.ReadAllText(Local("DRARIRAScanSetting.ini")));
 
             File.Delete(OnServer("Settings", "Settings.xml"));
-            m_oHelper.UploadSettingsFilesReceiver("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk).Wait();
+            await m_oHelper.UploadSettingsFilesReceiver("Asset.Desk", "Settings", m_oServer.LocalDir, TypeOfProgram.AssetDesk);
             Assert.False(File.Exists(OnServer("Settings", "Settings.xml")));
         }
 
         [Fact]
-        public void ReceiverConfigAndSetup_GoToTheRoot()
+        public async Task ReceiverConfigAndSetup_GoToTheRoot()
         {
             // The service's BaseDirectory ends with a separator; the test host's may not.
             string strProgram = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
@@ -165,13 +166,13 @@ namespace Backend.Tests
             File.Copy(strProgram + "xDRARIRAWebDaemonARM64.exe", strProgram + "SetupDRARIRAWebDaemonSenderARM64.exe", true);
             try
             {
-                m_oHelper.UploadConfigReceiver("", strProgram, TypeOfProgram.AssetDesk).Wait();
+                await m_oHelper.UploadConfigReceiver("", strProgram, TypeOfProgram.AssetDesk);
                 Assert.Equal("encrypted", File.ReadAllText(OnServer("WebDaemonConfig.ini")));
                 Assert.False(File.Exists(strProgram + "WebDaemonConfig.ini"));
 
                 string strOlder = OnServer("SetupDRARIRAWebDaemonSenderARM64_0.0.0.1.exe");
                 File.WriteAllText(strOlder, "older");
-                m_oHelper.UploadSetupReceiver("", strProgram, TypeOfProgram.AssetDesk).Wait();
+                await m_oHelper.UploadSetupReceiver("", strProgram, TypeOfProgram.AssetDesk);
                 string strVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(strProgram + "SetupDRARIRAWebDaemonSenderARM64.exe").FileVersion;
                 Assert.True(File.Exists(OnServer("SetupDRARIRAWebDaemonSenderARM64_" + strVersion + ".exe")));
                 WebDavServer.WaitFor(() => !File.Exists(strOlder), 10);
@@ -183,14 +184,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void ReceiverDownload_MovesScanFilesToXfcscom_LeavesDemoFiles()
+        public async Task ReceiverDownload_MovesScanFilesToXfcscom_LeavesDemoFiles()
         {
             string strTarget = Path.Combine(WebDavServer.CommonAppData, "DRARIRA", "Asset.Desk", "XFCSCOM", "event-" + Guid.NewGuid().ToString("N") + ".xml");
             File.WriteAllText(OnServer("Scan", Path.GetFileName(strTarget)), "<event/>");
             File.WriteAllText(OnServer("Scan", "WebDaemonDemo-PC.txt"), "demo");
             try
             {
-                m_oHelper.DownloadScanFilesReceiver("Scan", TypeOfProgram.AssetDesk).Wait();
+                await m_oHelper.DownloadScanFilesReceiver("Scan", TypeOfProgram.AssetDesk);
                 Assert.Equal("<event/>", File.ReadAllText(strTarget));
                 Assert.Equal(new[] { "WebDaemonDemo-PC.txt" }, Directory.GetFiles(OnServer("Scan")).Select(Path.GetFileName));
             }
