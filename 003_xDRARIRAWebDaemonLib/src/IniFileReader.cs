@@ -47,11 +47,11 @@ namespace xDRARIRAWebDaemonLib
             return strSection != null;
         }
 
-        /// <summary>The indexes of the key lines of a section, with their keys; -1 for a missing section.</summary>
-        private int GetSectionLines(string strSection, bool bCaseSensitive, List<KeyValuePair<string, int>> oKeys)
+        /// <summary>The keys of a section with the indexes of their lines; iSection is -1 for a missing section.</summary>
+        private List<KeyValuePair<string, int>> GetSectionLines(string strSection, StringComparison comparison, out int iSection)
         {
-            var comparison = bCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            int iSection = -1;
+            var oKeys = new List<KeyValuePair<string, int>>();
+            iSection = -1;
             for (int i = 0; i < m_oLines.Count; i++)
             {
                 if (IsSection(m_oLines[i], out string strName))
@@ -75,15 +75,13 @@ namespace xDRARIRAWebDaemonLib
                     }
                 }
             }
-            return iSection;
+            return oKeys;
         }
 
         private int FindKey(string strSection, string strKey, bool bCaseSensitive)
         {
-            var oKeys = new List<KeyValuePair<string, int>>();
-            GetSectionLines(strSection, bCaseSensitive, oKeys);
             var comparison = bCaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase;
-            return oKeys.Where(k => string.Equals(k.Key, strKey, comparison)).Select(k => k.Value).DefaultIfEmpty(-1).First();
+            return GetSectionLines(strSection, comparison, out _).Where(k => string.Equals(k.Key, strKey, comparison)).Select(k => k.Value).DefaultIfEmpty(-1).First();
         }
 
         /// <summary>The value of the key, "" when the key or the section is missing.</summary>
@@ -102,8 +100,7 @@ namespace xDRARIRAWebDaemonLib
                 m_oLines[i] = strLine;
                 return;
             }
-            var oKeys = new List<KeyValuePair<string, int>>();
-            int iSection = GetSectionLines(strSection, false, oKeys);
+            var oKeys = GetSectionLines(strSection, StringComparison.OrdinalIgnoreCase, out int iSection);
             if (iSection < 0)
             {
                 m_oLines.Add("[" + strSection + "]");
@@ -127,9 +124,7 @@ namespace xDRARIRAWebDaemonLib
         /// <summary>The keys of a section, in file order.</summary>
         public IEnumerable<string> GetKeys(string strSection)
         {
-            var oKeys = new List<KeyValuePair<string, int>>();
-            GetSectionLines(strSection, false, oKeys);
-            return oKeys.Select(k => k.Key);
+            return GetSectionLines(strSection, StringComparison.OrdinalIgnoreCase, out _).Select(k => k.Key);
         }
 
         public void Save()
