@@ -33,7 +33,8 @@ namespace Backend.Tests
 
         private static void Run(params string[] args)
         {
-            var startInfo = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args)) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(Exe) };
+            // From another folder than the program's: -r must still install the program itself.
+            var startInfo = new ProcessStartInfo("mono", "\"" + Exe + "\" " + string.Join(" ", args)) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
             using (Process process = Process.Start(startInfo))
             {
                 Assert.True(process.WaitForExit(60000));
@@ -72,9 +73,11 @@ namespace Backend.Tests
             Assert.Equal(STRFunct._PasswordEncode("geheim"), Setting("Pwd"));
             Assert.Equal("1", Setting("WebDaemonType"));
 
-            Run("user=v", "proxyport=3128");
+            Run("user=v", "proxyport=3128", "proxypwd=ab==", "proxyurl=http://proxy/?a=b");
             Assert.Equal("v", Setting("User"));
             Assert.Equal("3128", Setting("ProxyPort"));
+            Assert.Equal(STRFunct._PasswordEncode("ab=="), Setting("ProxyPwd"));
+            Assert.Equal("http://proxy/?a=b", Setting("ProxyUrl"));
             Assert.Equal("http://127.0.0.1:1", Setting("Url"));
             Assert.Equal(STRFunct._PasswordEncode("geheim"), Setting("Pwd"));
             Assert.False(ServiceFunct.IsServiceInstalled(ServiceName));

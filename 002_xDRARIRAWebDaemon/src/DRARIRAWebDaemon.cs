@@ -45,7 +45,7 @@ namespace xDRARIRAWebDaemon
                     case "r":
                         // Settings are written before the service is installed and started.
                         UpdateValueInRegistry();  
-                        ServiceFunct.InstallService(Directory.GetCurrentDirectory() + "\\xDRARIRAWebDaemonARM64" + ".exe", m_strServiceName, m_strServiceName, "");
+                        ServiceFunct.InstallService(STRFunct._AppPath() + "\\xDRARIRAWebDaemonARM64" + ".exe", m_strServiceName, m_strServiceName, "");
                         ServiceFunct.StartService(m_strServiceName);
                         break;
                     case "d":
@@ -161,64 +161,64 @@ namespace xDRARIRAWebDaemon
                 {
                     if (stringArgs.Contains("url"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("basedir"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("user"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("pwd"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         // Password values are passed through STRFunct._PasswordDecode before they
                         // are stored. Other values are stored as given.
                         _cmdParameters[strArray[0]] = STRFunct._PasswordDecode(strArray[1]);
                     }
                     if (stringArgs.Contains("pushtime"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("gettime"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("webdaemontype"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("proxyenabled"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("proxyuser"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("proxypwd"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = STRFunct._PasswordDecode(strArray[1]);
                     }
                     if (stringArgs.Contains("proxyurl"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                     if (stringArgs.Contains("proxyport"))
                     {
-                        string[] strArray = stringArgs.Split('=');
+                        string[] strArray = stringArgs.Split(new[] { '=' }, 2);
                         _cmdParameters[strArray[0]] = strArray[1];
                     }
                 }
@@ -231,8 +231,8 @@ namespace xDRARIRAWebDaemon
 
         /// <summary>
         /// Returns the character right after the first '/' or '-'. Examples: "-r" gives "r" and
-        /// "/stop" gives "s". Anything containing '=' gives "", as does text with neither prefix,
-        /// so these fall to the default case in Main.
+        /// "/stop" gives "s". Anything containing '=' gives "", as does text with neither prefix or
+        /// with nothing after it, so these fall to the default case in Main.
         /// </summary>
         private static string fGetCmdLineParameter(string strOptions)
         {
@@ -250,8 +250,8 @@ namespace xDRARIRAWebDaemon
 
             for (int i = 0; i < strOptions.Length; i++)
             {
-                if (strOptions[i] == '/' ||
-                    strOptions[i] == '-')
+                if ((strOptions[i] == '/' ||
+                    strOptions[i] == '-') && i + 1 < strOptions.Length)
                 {
                     return strOptions[i + 1].ToString();
                 }
@@ -294,8 +294,8 @@ namespace xDRARIRAWebDaemon
             this.serviceInstaller1 = new System.ServiceProcess.ServiceInstaller();
             this.serviceProcessInstaller1.Password = null;
             this.serviceProcessInstaller1.Username = null;
-            this.serviceInstaller1.ServiceName = "DRARIRA Asset.Desk Import Service";
-            this.ServiceName = "DRARIRA Asset.Desk Import Service";
+            this.serviceInstaller1.ServiceName = m_strServiceName;
+            this.ServiceName = m_strServiceName;
         }
     }
 }
