@@ -115,6 +115,10 @@ namespace Backend.Tests
 
             File.Delete(OnServer("WebDaemonConfig.ini"));
             Assert.Null(await m_oHelper.DownloadConfigSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk));
+
+            // Listed, but its download fails: no path either.
+            Directory.CreateDirectory(OnServer("WebDaemonConfig.ini"));
+            Assert.Null(await m_oHelper.DownloadConfigSender("", m_oServer.LocalDir, TypeOfProgram.AssetDesk));
         }
 
         [Fact]
@@ -135,6 +139,12 @@ namespace Backend.Tests
         public async Task LicenceDownload_FetchesTheDatFromSettings()
         {
             File.WriteAllText(OnServer("Settings", "DRARIRAWebDaemon.dat"), "Firma;31.12.2099;x;");
+            await m_oHelper.DownloadLicenseFile("Settings", m_oServer.LocalDir);
+            Assert.Equal("Firma;31.12.2099;x;", File.ReadAllText(Local("DRARIRAWebDaemon.dat")));
+
+            // A failed download leaves the local licence as it was.
+            File.Delete(OnServer("Settings", "DRARIRAWebDaemon.dat"));
+            Directory.CreateDirectory(OnServer("Settings", "DRARIRAWebDaemon.dat"));
             await m_oHelper.DownloadLicenseFile("Settings", m_oServer.LocalDir);
             Assert.Equal("Firma;31.12.2099;x;", File.ReadAllText(Local("DRARIRAWebDaemon.dat")));
         }
@@ -175,7 +185,13 @@ namespace Backend.Tests
                 await m_oHelper.UploadSetupReceiver("", strProgram, TypeOfProgram.AssetDesk);
                 string strVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(strProgram + "SetupDRARIRAWebDaemonSenderARM64.exe").FileVersion;
                 Assert.True(File.Exists(OnServer("SetupDRARIRAWebDaemonSenderARM64_" + strVersion + ".exe")));
-                WebDavServer.WaitFor(() => !File.Exists(strOlder), 10);
+                Assert.False(File.Exists(strOlder));
+
+                // In a folder, the older setup there is the one deleted.
+                string strOlderInFolder = OnServer("Settings", "SetupDRARIRAWebDaemonSenderARM64_0.0.0.1.exe");
+                File.WriteAllText(strOlderInFolder, "older");
+                await m_oHelper.UploadSetupReceiver("Settings", strProgram, TypeOfProgram.AssetDesk);
+                Assert.False(File.Exists(strOlderInFolder));
             }
             finally
             {

@@ -609,11 +609,10 @@ namespace xDRARIRAWebDaemonLib.Helpers
                         Directory.CreateDirectory(tempPath).Attributes = FileAttributes.Hidden | FileAttributes.Directory;
                     }
                     LogToFileWebDAV.LOGFILE._LogToFile("DownloadConfigSender from BaseDir \"" + _cfg.BaseDir + "\"", false);
-                    // DownloadFiles logs its own errors and does not rethrow, so the path below is
-                    // returned even when the download failed.
-                    DownloadFiles(strWebDAVRemoteDirPath + "/" + downloadFileName, tempPath + @"\" + downloadFileName, false).Wait();
-
-                    return tempPath + @"\" + downloadFileName;
+                    // DownloadFiles logs its own errors and gives false, and then no path is
+                    // returned.
+                    if (DownloadFiles(strWebDAVRemoteDirPath + "/" + downloadFileName, tempPath + @"\" + downloadFileName, false).Result)
+                        return tempPath + @"\" + downloadFileName;
                 }
             }
             catch (Exception ex)
@@ -654,9 +653,8 @@ namespace xDRARIRAWebDaemonLib.Helpers
                         Directory.CreateDirectory(tempPath).Attributes = FileAttributes.Hidden | FileAttributes.Directory;
                     }
                     LogToFileWebDAV.LOGFILE._LogToFile("DownloadSetupSender from BaseDir \"" + _cfg.BaseDir + "\"", false);
-                    DownloadFiles(strWebDAVRemoteDirPath + "/" + downloadFileName, tempPath + @"\" + downloadFileName, false).Wait();
-
-                    return tempPath + @"\" + downloadFileName;
+                    if (DownloadFiles(strWebDAVRemoteDirPath + "/" + downloadFileName, tempPath + @"\" + downloadFileName, false).Result)
+                        return tempPath + @"\" + downloadFileName;
                 }
             }
             catch (Exception ex)
@@ -850,16 +848,19 @@ namespace xDRARIRAWebDaemonLib.Helpers
             }
         }
 
-        private async Task DownloadFiles(string strRemoteFileAndPathName, string strLocalFileAndPathName, bool bDropFileAfterDownload = false)
+        /// <summary>
+        /// Returns false when the download failed; the error is logged.
+        /// </summary>
+        private async Task<bool> DownloadFiles(string strRemoteFileAndPathName, string strLocalFileAndPathName, bool bDropFileAfterDownload = false)
         {
             try
             {
                 LogToFileWebDAV.LOGFILE._LogToFile("DownloadFiles \"" + strRemoteFileAndPathName + "\" to + \"" + strLocalFileAndPathName + "\" with Drop? " + bDropFileAfterDownload.ToString(), false);
-                // File.Create truncates an existing local file before the download starts, so a
-                // failed download leaves an empty or partial file behind.
-                using (FileStream localFile = File.Create(strLocalFileAndPathName))
+                // The download starts before File.Create truncates an existing local file, so a
+                // failed download leaves that file as it was.
+                using (Stream stream = await _client.DownloadAsync(remoteFilePath: strRemoteFileAndPathName))
                 {
-                    using (Stream stream = await _client.DownloadAsync(remoteFilePath: strRemoteFileAndPathName))
+                    using (FileStream localFile = File.Create(strLocalFileAndPathName))
                     {
                         await stream.CopyToAsync(localFile);
                     }
@@ -870,11 +871,13 @@ namespace xDRARIRAWebDaemonLib.Helpers
                         await _client.DeleteFileAsync(remoteFilePath: strRemoteFileAndPathName);
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 LogToFileWebDAV.LOGFILE._LogToFile(ex);
             }
+            return false;
         }
 
         /// <summary>
@@ -936,10 +939,9 @@ namespace xDRARIRAWebDaemonLib.Helpers
                                 }
                             }
                         }
-                        // Parallel.ForEach does not await async lambdas, so these deletes can
-                        // still be running when the upload below starts, and their errors are not
-                        // caught here.
-                        Parallel.ForEach(filesToDelete, async fileToDelete => await _client.DeleteFileAsync(remoteFilePath: fileToDelete));
+                        // The deletes run side by side and are awaited before the upload below
+                        // starts; their errors are caught here.
+                        await Task.WhenAll(filesToDelete.Select(fileToDelete => _client.DeleteFileAsync(remoteFilePath: strWebDAVRemoteDirPath + "/" + fileToDelete)));
 
                         // When a same or newer installer is already on the server, no upload is
                         // made.
