@@ -10,7 +10,7 @@ namespace xDRARIRAWebDaemonLib {
         private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal, int size, string filePath);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
-        private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+        private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
 
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         public static extern bool WritePrivateProfileSection([MarshalAs(UnmanagedType.LPTStr)] string lpAppName, [MarshalAs(UnmanagedType.LPTStr)] string lpString, [MarshalAs(UnmanagedType.LPTStr)] string lpFileName);

@@ -10,7 +10,7 @@ namespace xDRARIRAWebDaemonLib
     {
         public static int _GetLastError()
         {
-            return new Win32Exception(Marshal.GetLastWin32Error()).ErrorCode;
+            return new Win32Exception(Marshal.GetLastWin32Error()).NativeErrorCode;
         }
         [DllImport("kernel32.dll")]
         static extern int GetLastError();
@@ -193,7 +193,7 @@ namespace xDRARIRAWebDaemonLib
                     else
                         i = 64;
 
-            dRes = System.Math.Round(System.Convert.ToDouble(iPhysMem / i));
+            dRes = System.Math.Round(System.Convert.ToDouble(iPhysMem) / i);
             if (dRes > i2)
                 while (!bFound && i2 <= 192)
                 {
@@ -243,7 +243,7 @@ namespace xDRARIRAWebDaemonLib
                 if (i > -1)
                 {
                     strRes = strValue.Substring(0, i);
-                    strValue = strValue.Substring(i + 1, strValue.Length - i - 1);
+                    strValue = strValue.Substring(i + strSearchvalue.Length);
                 }
                 else
                 {
@@ -258,13 +258,13 @@ namespace xDRARIRAWebDaemonLib
         public static string _GetStringByCharFROMRight(string strText, string strChar)
         {
             if (_CheckIsInStr(strText, strChar))
-                return strText.Substring(strText.LastIndexOf(strChar) + strChar.Length);
+                return strText.Substring(strText.ToUpper().LastIndexOf(strChar.ToUpper()) + strChar.Length);
             return strText;
         }
         public static string _GetStringByCharFROMLeft(string strText, string strChar)
         {
             if (_CheckIsInStr(strText, strChar))
-                return strText.Substring(0, strText.IndexOf(strChar));
+                return strText.Substring(0, strText.ToUpper().IndexOf(strChar.ToUpper()));
 
             return strText;
         }

@@ -213,12 +213,13 @@ namespace xDRARIRAWebDaemonLib
 
                 if (!string.IsNullOrEmpty(strSetupFile))
                 {
-                    _Stop();
-
 					LogToFileWebDAV.LOGFILE._LogToFile("STARTE UPDATE " + strSetupFile, false);
 
                     // UPDATE
                     System.Diagnostics.Process.Start(strSetupFile, "/S");
+
+                    // Only a started setup stops the timers; a failed start leaves them running.
+                    _Stop();
 
                     return true;
 				}
@@ -241,12 +242,12 @@ namespace xDRARIRAWebDaemonLib
 
 				SettingCommon.DRARIRALicenseClass.StartDRARIRALicense(STRFunct._AppPath(), GetLocalPath(TypeOfProgram.AssetDesk));
 
+                m_bIsTimerStoppedByEvent = false;
+
 				m_oStartTimersThread = new Thread(() =>
 				{
 					try
 					{
-                        m_bIsTimerStoppedByEvent = false;
-
 						var secondInterval = Convert.ToInt32(_cfg.GetTime);
 
 						_downloadTimer = new System.Timers.Timer();
@@ -287,7 +288,9 @@ namespace xDRARIRAWebDaemonLib
 
         private void LoadSetting()
         {
-            _cfg = new WebDaemonConfig();
+            // Filled before it replaces _cfg, so the other timer's thread never reads a half-loaded
+            // config.
+            var oCfg = new WebDaemonConfig();
 
 			using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
 			{
@@ -296,11 +299,12 @@ namespace xDRARIRAWebDaemonLib
 					if (xxkey == null)
 					{
 						_ = LogToFileWebDAV.LOGFILE._LogToFile("Missing Registrysetting HKEY_LOCAL_MACHINE\\SOFTWARE\\xDRARIRAWebDaemon", false);
+						_cfg = oCfg;
 						return;
 					}
 
-					_cfg = new WebDaemonConfig();
-					_cfg.LoadFromRegistry(xxkey);
+					oCfg.LoadFromRegistry(xxkey);
+					_cfg = oCfg;
 				}
 			}
 
