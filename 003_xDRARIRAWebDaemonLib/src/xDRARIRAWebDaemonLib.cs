@@ -257,7 +257,8 @@ namespace xDRARIRAWebDaemonLib
 
                         if (!m_bIsTimerStoppedByEvent)
                             Thread.Sleep(10000);
-						DownloadTimerClient(null, null);
+                        if (!m_bIsTimerStoppedByEvent)
+                            DownloadTimerClient(null, null);
 
                         if (!m_bIsTimerStoppedByEvent)
                             Thread.Sleep(5000);
