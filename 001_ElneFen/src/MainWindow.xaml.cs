@@ -243,11 +243,12 @@ namespace ElneFen
                 using (RegistryKey keyLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
                     // Opens the key writable and creates it if it does not exist yet. Exceptions
-                    // such as missing rights on HKLM end up in the log file.
+                    // such as missing rights on HKLM end up in the log file and a message box.
                     RegistryKey keyConfig = keyLM.OpenSubKey("SOFTWARE\\xDRARIRAWebDaemon", true);
                     if (keyConfig == null)
                         keyConfig = keyLM.CreateSubKey("SOFTWARE\\xDRARIRAWebDaemon");
 
+                    using (keyConfig)
                     if (keyConfig != null)
                     {
                         _config.SaveToRegistry(keyConfig);
@@ -261,6 +262,7 @@ namespace ElneFen
             catch (Exception ex)
             {
                 xDRARIRAWebDaemonLib.LogToFileWebDAV.LOGFILE._LogToFile(ex);
+                MessageBox.Show(this, ex.Message, Properties.Resources.Title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
