@@ -93,11 +93,11 @@ namespace xDRARIRAWebDaemon
                 // view of the key.
                 using (RegistryKey hkLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 {
-                    using (RegistryKey hkXSFTP = hkLM.OpenSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
+                    using (RegistryKey hkWebDaemon = hkLM.OpenSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
                     {
                         // DeleteSubKeyTree throws when the key is missing, so the existence check
                         // makes a repeated cleanup a no-op.
-                        if (hkXSFTP != null)
+                        if (hkWebDaemon != null)
                         {
                             hkLM.DeleteSubKeyTree(@"SOFTWARE\xDRARIRAWebDaemon");
                         }
@@ -129,13 +129,13 @@ namespace xDRARIRAWebDaemon
                     WebDaemonConfig oCFG = new WebDaemonConfig();
                     using (RegistryKey hkLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                     { // Open key HKEYLM\Software\xDRARIRAWebDaemon
-                        using (RegistryKey hkXSFTP = hkLM.CreateSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
+                        using (RegistryKey hkWebDaemon = hkLM.CreateSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
                         {
                             // Stored values are loaded first and command-line values second, so
                             // the command line is applied last before the values are written back.
-                            oCFG.LoadFromRegistry(hkXSFTP);
+                            oCFG.LoadFromRegistry(hkWebDaemon);
                             oCFG.LoadFromDictionary(_cmdParameters);
-                            oCFG.SaveToRegistry(hkXSFTP);
+                            oCFG.SaveToRegistry(hkWebDaemon);
                         }
                     }
                 }

@@ -14,7 +14,7 @@ namespace xDRARIRAWebDaemonLib {
         //Initialisation Vector
         private const string _iv = "6478GG2CrkjYa+io8lseOw==";
 
-        internal static StreamWriter GetEncryptSreamWriter(Stream stream) {
+        internal static StreamWriter GetEncryptStreamWriter(Stream stream) {
             RijndaelManaged rm = new RijndaelManaged {
                 Key = Convert.FromBase64String(_key),
                 IV = Convert.FromBase64String(_iv),

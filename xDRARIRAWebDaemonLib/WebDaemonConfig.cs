@@ -264,7 +264,7 @@ namespace xDRARIRAWebDaemonLib
                     continue;
                 val.SaveToINI(cfg, _iniSection);
             }
-            cfg.Save(Encryption.GetEncryptSreamWriter(new FileStream(filePath,FileMode.Create, FileAccess.Write)));
+            cfg.Save(Encryption.GetEncryptStreamWriter(new FileStream(filePath,FileMode.Create, FileAccess.Write)));
         }
 
         private bool IsExcluded(CfgValue cfgEntry)
@@ -276,7 +276,7 @@ namespace xDRARIRAWebDaemonLib
         private void EncryptFile(string filePath)
         {
             using (var r = new StreamReader(filePath))
-            using (var w = Encryption.GetEncryptSreamWriter(new FileStream(filePath, FileMode.Create, FileAccess.Write)))
+            using (var w = Encryption.GetEncryptStreamWriter(new FileStream(filePath, FileMode.Create, FileAccess.Write)))
             {
                 string s = r.ReadToEnd();
                 r.Close();

@@ -190,9 +190,9 @@ namespace xDRARIRAWebDaemonLib
 
 					using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
 					{
-						using (Microsoft.Win32.RegistryKey xxkey = baseKey.CreateSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
+						using (Microsoft.Win32.RegistryKey keyConfig = baseKey.CreateSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
 						{
-							oWebDaemonConfig.SaveToRegistry(xxkey);
+							oWebDaemonConfig.SaveToRegistry(keyConfig);
 						}
 					}
 
@@ -295,16 +295,16 @@ namespace xDRARIRAWebDaemonLib
 
 			using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry64))
 			{
-				using (Microsoft.Win32.RegistryKey? xxkey = baseKey.OpenSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
+				using (Microsoft.Win32.RegistryKey? keyConfig = baseKey.OpenSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
 				{
-					if (xxkey == null)
+					if (keyConfig == null)
 					{
 						_ = LogToFileWebDAV.LOGFILE._LogToFile("Missing Registrysetting HKEY_LOCAL_MACHINE\\SOFTWARE\\xDRARIRAWebDaemon", false);
 						_cfg = oCfg;
 						return;
 					}
 
-					oCfg.LoadFromRegistry(xxkey);
+					oCfg.LoadFromRegistry(keyConfig);
 					_cfg = oCfg;
 				}
 			}

@@ -192,8 +192,8 @@ namespace xDRARIRAWebDaemonLib.Helpers
 
                 // Pairs files present in both the local folder and the temp folder by name; a file
                 // only in temp is never copied into the local folder here.
-                var filesTocopy = currentDirectory.EnumerateFiles().Join(previousDirectory.EnumerateFiles(), f1 => f1.Name, f2 => f2.Name, (f1, f2) => f1.Name);
-                foreach (var file in filesTocopy)
+                var filesToCopy = currentDirectory.EnumerateFiles().Join(previousDirectory.EnumerateFiles(), f1 => f1.Name, f2 => f2.Name, (f1, f2) => f1.Name);
+                foreach (var file in filesToCopy)
                 {
                     // The temp folder holds the freshly downloaded copy, so the copy goes from
                     // temp into the local folder, not the other way round.
@@ -296,12 +296,12 @@ namespace xDRARIRAWebDaemonLib.Helpers
             {
                 // Lists the base directory at depth 1 only to check that the server answers. A
                 // null result means a failure reported through _client.Error.
-                var webdvafiles = _client.ListAsync(remotePath: "", depth: 1);
+                var webdavFiles = _client.ListAsync(remotePath: "", depth: 1);
                 // Blocks the calling thread until the listing finishes; any failure surfaces here
                 // as an AggregateException and is caught below.
-                webdvafiles.Wait();
+                webdavFiles.Wait();
 
-                if (webdvafiles.Result == null)
+                if (webdavFiles.Result == null)
                 {
                     return _client.Error;
                 }
@@ -585,10 +585,10 @@ namespace xDRARIRAWebDaemonLib.Helpers
             try
             {
                 string downloadFileName = string.Empty;
-                var webdvafiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
-                if (webdvafiles != null)
+                var webdavFiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
+                if (webdavFiles != null)
                 {
-                    foreach (var file in webdvafiles)
+                    foreach (var file in webdavFiles)
                     {
                         // Compares the name case-insensitively, because servers may change the
                         // case of file names.
@@ -629,10 +629,10 @@ namespace xDRARIRAWebDaemonLib.Helpers
             try
             {
                 string downloadFileName = string.Empty;
-                var webdvafiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
-                if (webdvafiles != null)
+                var webdavFiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
+                if (webdavFiles != null)
                 {
-                    foreach (var file in webdvafiles)
+                    foreach (var file in webdavFiles)
                     {
                         // Takes the first newer installer in the order the server lists them,
                         // which is not necessarily the newest one.
@@ -684,12 +684,12 @@ namespace xDRARIRAWebDaemonLib.Helpers
                 List<string> secFileNames = GetIniFileNames(strXFCSCOMSectionName);
 
                 var oLstFilesToDownload = new List<string>();
-                var webdvafiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
-                if (webdvafiles != null)
+                var webdavFiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
+                if (webdavFiles != null)
                 {
-                    LogToFileWebDAV.LOGFILE._LogToFile("DownloadSettingsFilesSender from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdvafiles.Count().ToString(), false);
+                    LogToFileWebDAV.LOGFILE._LogToFile("DownloadSettingsFilesSender from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdavFiles.Count().ToString(), false);
 
-                    foreach (var webdavfile in webdvafiles)
+                    foreach (var webdavfile in webdavFiles)
                     {
                         if (secFileNames.Contains(webdavfile.DisplayName))
                         {
@@ -764,17 +764,17 @@ namespace xDRARIRAWebDaemonLib.Helpers
                     strLocalTargetDir = $@"{strLocalDir}\DRARIRA\Asset.Desk\XFCSCOM";
                 }
                 LogToFileWebDAV.LOGFILE._LogToFile("DownloadFilesReceiver from BaseDir \"" + _cfg.BaseDir + @"\" + strWebDAVRemoteDirPath + @""" to LocalDir """ + strLocalTargetDir + "\"", false);
-                var webdvafiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
-                if (webdvafiles != null)
+                var webdavFiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
+                if (webdavFiles != null)
                 {
-                    LogToFileWebDAV.LOGFILE._LogToFile("DownloadFilesReceiver from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdvafiles.Count().ToString(), false);
+                    LogToFileWebDAV.LOGFILE._LogToFile("DownloadFilesReceiver from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdavFiles.Count().ToString(), false);
 
                     if (!Directory.Exists(strLocalTargetDir))
                     {
                         Directory.CreateDirectory(strLocalTargetDir).Attributes = FileAttributes.Hidden | FileAttributes.Directory;
                     }
 
-                    foreach (var file in webdvafiles)
+                    foreach (var file in webdavFiles)
                     {
                         string name = file.DisplayName;
                         // Skips the entry for the listed folder itself, any demo files, and any
@@ -820,11 +820,11 @@ namespace xDRARIRAWebDaemonLib.Helpers
                 List<string> filesToDownload = new List<string>();
 
                 LogToFileWebDAV.LOGFILE._LogToFile("DownloadLicenseFile from BaseDir \"" + _cfg.BaseDir + @"\" + strWebDAVRemoteDirPath + @""" to LocalDir """ + strLocalDirPath + "\"", false);
-                var webdvafiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
-                if (webdvafiles != null)
+                var webdavFiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
+                if (webdavFiles != null)
                 {
-                    LogToFileWebDAV.LOGFILE._LogToFile("DownloadLicenseFile from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdvafiles.Count().ToString(), false);
-                    foreach (var webdavfile in webdvafiles)
+                    LogToFileWebDAV.LOGFILE._LogToFile("DownloadLicenseFile from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdavFiles.Count().ToString(), false);
+                    foreach (var webdavfile in webdavFiles)
                     {
                         LogToFileWebDAV.LOGFILE._LogToFile("DownloadLicenseFile from BaseDir FileName \"" + webdavfile.DisplayName + "\"", false);
                         if (strLstFileNames.Contains(webdavfile.DisplayName))
@@ -914,13 +914,13 @@ namespace xDRARIRAWebDaemonLib.Helpers
                     }
 
                     var filesToDelete = new List<string>();
-                    var webdvafiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
-                    if (webdvafiles != null)
+                    var webdavFiles = await _client.ListAsync(remotePath: strWebDAVRemoteDirPath, depth: 1);
+                    if (webdavFiles != null)
                     {
                         bool bUploadValid = false;
 
-                        LogToFileWebDAV.LOGFILE._LogToFile("UploadSetupReceiver from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdvafiles.Count().ToString(), false);
-                        foreach (var file in webdvafiles)
+                        LogToFileWebDAV.LOGFILE._LogToFile("UploadSetupReceiver from BaseDir \"" + _cfg.BaseDir + "\", Available files Count: " + webdavFiles.Count().ToString(), false);
+                        foreach (var file in webdavFiles)
                         {
                             // Only entries with a content type, which excludes collections, and an
                             // ".exe" suffix are considered.
@@ -1090,10 +1090,10 @@ namespace xDRARIRAWebDaemonLib.Helpers
                         Directory.CreateDirectory(strLocalDirPath + @"webdaemonupload");
                     }
 
-                    foreach (string strFileNameWithouPath in oLstSetupAndSecFileNames)
+                    foreach (string strFileNameWithoutPath in oLstSetupAndSecFileNames)
                     {
                         //Nếu $File có tồn tại thì bắt đầu upload
-                        var strFileNameToUpload = System.IO.Path.GetFileName(strFileNameWithouPath);
+                        var strFileNameToUpload = System.IO.Path.GetFileName(strFileNameWithoutPath);
                         if (File.Exists(strLocalDirPath + strFileNameToUpload))
                         {
                             string strFileNameWithPathToUpload = strLocalDirPath + strFileNameToUpload;
@@ -1103,7 +1103,7 @@ namespace xDRARIRAWebDaemonLib.Helpers
                                 File.Copy(strFileNameWithPathToUpload, strLocalDirPath + @"webdaemonupload\" + strFileNameToUpload, true);
                                 strFileNameWithPathToUpload = strLocalDirPath + @"webdaemonupload\" + strFileNameToUpload;
                                 //(Trường hợp đặc biệt)
-                                if (strFileNameWithouPath == "DRARIRAScanSetting.ini")
+                                if (strFileNameWithoutPath == "DRARIRAScanSetting.ini")
                                 {
                                     IniFile settings = new IniFile(strLocalDirPath + @"webdaemonupload\" + strFileNameToUpload);
                                     settings.deleteValue("SETTINGS", "ComServer", false);
