@@ -125,18 +125,16 @@ namespace xDRARIRAWebDaemon
                 {
                     RetrieveArgs(stCMDLineArgs);
                 }
-                {
-                    WebDaemonConfig oCFG = new WebDaemonConfig();
-                    using (RegistryKey hkLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
-                    { // Open key HKEYLM\Software\xDRARIRAWebDaemon
-                        using (RegistryKey hkWebDaemon = hkLM.CreateSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
-                        {
-                            // Stored values are loaded first and command-line values second, so
-                            // the command line is applied last before the values are written back.
-                            oCFG.LoadFromRegistry(hkWebDaemon);
-                            oCFG.LoadFromDictionary(_cmdParameters);
-                            oCFG.SaveToRegistry(hkWebDaemon);
-                        }
+                WebDaemonConfig oCFG = new WebDaemonConfig();
+                using (RegistryKey hkLM = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+                { // Open key HKEYLM\Software\xDRARIRAWebDaemon
+                    using (RegistryKey hkWebDaemon = hkLM.CreateSubKey(@"SOFTWARE\xDRARIRAWebDaemon"))
+                    {
+                        // Stored values are loaded first and command-line values second, so
+                        // the command line is applied last before the values are written back.
+                        oCFG.LoadFromRegistry(hkWebDaemon);
+                        oCFG.LoadFromDictionary(_cmdParameters);
+                        oCFG.SaveToRegistry(hkWebDaemon);
                     }
                 }
             }
@@ -236,8 +234,6 @@ namespace xDRARIRAWebDaemon
         /// </summary>
         private static string fGetCmdLineParameter(string strOptions)
         {
-            string strCmdLineOptions = "";
-
             if (strOptions == null)
             {
                 return "";
@@ -258,7 +254,7 @@ namespace xDRARIRAWebDaemon
 
             }
 
-            return strCmdLineOptions;
+            return "";
         }
 
         protected override void OnStart(string[] args)

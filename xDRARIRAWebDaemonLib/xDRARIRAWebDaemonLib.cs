@@ -236,7 +236,7 @@ namespace xDRARIRAWebDaemonLib
         {
             try
             {
-                LogToFileWebDAV.LOGFILE._LogToFile("DIENST STARTEN - LIBDLL From " + System.IO.File.GetCreationTime(STRFunct._AppPath() + "\\xDRARIRAWebDaemonLib.dll").ToString() + ", Version: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() + "", false);
+                LogToFileWebDAV.LOGFILE._LogToFile("DIENST STARTEN - LIBDLL From " + System.IO.File.GetCreationTime(STRFunct._AppPath() + "\\xDRARIRAWebDaemonLib.dll").ToString() + ", Version: " + System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString(), false);
 
                 LoadSetting();
 
@@ -248,7 +248,7 @@ namespace xDRARIRAWebDaemonLib
 				{
 					try
 					{
-						var secondInterval = Convert.ToInt32(_cfg.GetTime);
+						var secondInterval = _cfg.GetTime;
 
 						_downloadTimer = new System.Timers.Timer();
 						_downloadTimer.Elapsed += new System.Timers.ElapsedEventHandler(DownloadTimerClient);
@@ -263,7 +263,7 @@ namespace xDRARIRAWebDaemonLib
                         if (!m_bIsTimerStoppedByEvent)
                             Thread.Sleep(5000);
 
-						secondInterval = Convert.ToInt32(_cfg.PushTime);
+						secondInterval = _cfg.PushTime;
 
 						_uploadTimer = new System.Timers.Timer();
 						_uploadTimer.Elapsed += new System.Timers.ElapsedEventHandler(UploadTimerClient);
@@ -315,9 +315,9 @@ namespace xDRARIRAWebDaemonLib
 			}
 
 			if (_downloadTimer != null)
-				_downloadTimer.Interval = Convert.ToInt32(_cfg.GetTime) * 1000;
+				_downloadTimer.Interval = _cfg.GetTime * 1000;
 			if (_uploadTimer != null)
-				_uploadTimer.Interval = Convert.ToInt32(_cfg.PushTime) * 1000;
+				_uploadTimer.Interval = _cfg.PushTime * 1000;
 		}
 
 		public void _Stop()

@@ -47,7 +47,7 @@ namespace xDRARIRAWebDaemonLib.Forms
                 Close();
             });
             // 15 * 1000 = 15000 ms.
-            showTimer.Interval = Convert.ToInt32(15) * 1000;
+            showTimer.Interval = 15 * 1000;
             showTimer.Start();
         }
 

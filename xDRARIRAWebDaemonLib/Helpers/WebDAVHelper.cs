@@ -291,7 +291,6 @@ namespace xDRARIRAWebDaemonLib.Helpers
         /// <returns>Chuá»—i thÃ´ng bÃ¡o lá»—i náº¿u cÃ³. Nếu chuỗi rỗng, là không có lỗi.</returns>
         public string TestConnection()
         {
-            string strRet = string.Empty;
             try
             {
                 // Lists the base directory at depth 1 only to check that the server answers. A
@@ -312,7 +311,7 @@ namespace xDRARIRAWebDaemonLib.Helpers
                 return ex.Message;
             }
 
-            return strRet;
+            return string.Empty;
         }
 
         /// <summary>
@@ -405,13 +404,11 @@ namespace xDRARIRAWebDaemonLib.Helpers
                             switch (target)
                             {
                                 case "10":
-                                    string val1 = GetAppPath(app);
-                                    securitypath = ini.IniReadValue(section, val1);
+                                    securitypath = ini.IniReadValue(section, GetAppPath(app));
                                     break;
 
                                 case "30":
-                                    string val2 = GetAppPath(app);
-                                    assetpath = ini.IniReadValue(section, val2);
+                                    assetpath = ini.IniReadValue(section, GetAppPath(app));
                                     break;
                             }
                         }
@@ -675,7 +672,6 @@ namespace xDRARIRAWebDaemonLib.Helpers
         /// <returns></returns>
         public async Task DownloadSettingsFilesSender(string strXFCSCOMSectionName, string strWebDAVRemoteDirPath, string strLocalDirPath, TypeOfProgram oProgramType)
         {
-            var strReceiverId = _cfg.BaseDir; //webdaemonsender
             // This temp folder uses a "/" separator while the other paths here use "\"; both forms
             // resolve on Windows.
             string tempPath = strLocalDirPath + @"/temp";
@@ -1165,8 +1161,7 @@ namespace xDRARIRAWebDaemonLib.Helpers
                 bool bRet = await _client.UploadAsync(remoteDirPath: remoteDirPath, contentStream: oContentStream, fileName: strFileName);
                 if (bRet)
                 {
-                    string message = string.Format("DEMO: File Uploaded -> {0}", strFileName);
-                    LogToFileWebDAV.LOGFILE._LogToFile(message, false);
+                    LogToFileWebDAV.LOGFILE._LogToFile(string.Format("DEMO: File Uploaded -> {0}", strFileName), false);
                 }
             }
             catch (Exception ex)
