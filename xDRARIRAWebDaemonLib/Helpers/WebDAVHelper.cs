@@ -286,9 +286,9 @@ namespace xDRARIRAWebDaemonLib.Helpers
         }
 
         /// <summary>
-        /// Kiểm tra káº¿t ná»‘i webdav
+        /// Kiểm tra kết nối webdav
         /// </summary>
-        /// <returns>Chuá»—i thÃ´ng bÃ¡o lá»—i náº¿u cÃ³. Nếu chuỗi rỗng, là không có lỗi.</returns>
+        /// <returns>Chuỗi thông báo lỗi nếu có. Nếu chuỗi rỗng, là không có lỗi.</returns>
         public string TestConnection()
         {
             try
